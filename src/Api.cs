@@ -9,7 +9,8 @@ namespace EvveDex;
 // site in the browser and both sides meet in the middle.
 internal static class Api
 {
-    public const string Base = "https://raldafen.example";
+    // RALDAFEN_URL points the add-in at another server.
+    public static readonly string Base = Environment.GetEnvironmentVariable("RALDAFEN_URL") ?? "https://raldafen.example";
     public const string ClientName = "RaldaFen for Revit";
 
     private static readonly HttpClient Http = new()

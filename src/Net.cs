@@ -12,7 +12,7 @@ internal static class Net
     /// </summary>
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://render-service.example"),
+        BaseAddress = new Uri(Api.Base),
         Timeout = TimeSpan.FromSeconds(30),
     };
 

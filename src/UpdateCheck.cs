@@ -29,7 +29,7 @@ internal static class UpdateCheck
                 // The delay runs on a pool thread, so Revit's startup is not held up.
                 await Task.Delay(20000);      // get out of Revit's way at startup
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-                var json = JsonNode.Parse(await http.GetStringAsync("https://raldafen.com/api/plugin/latest"))
+                var json = JsonNode.Parse(await http.GetStringAsync(Api.Base + "/api/plugin/latest"))
                     as JsonObject;
                 var bin = json?["revit"] as JsonObject;
                 string? version = bin?["version"]?.GetValue<string>(), url = bin?["url"]?.GetValue<string>();
