@@ -35,7 +35,7 @@ public class Service
             service.Latest = new JsonObject
             {
                 ["version"] = version,
-                ["url"] = opts.GetValueOrDefault("offer-url", "https://localhost/EvveDex.zip"),
+                ["url"] = opts.GetValueOrDefault("offer-url", ""),
                 ["notes"] = opts.GetValueOrDefault("offer-notes", ""),
             };
         var app = Create("https://localhost:" + opts.GetValueOrDefault("port", "5443"), service);
