@@ -276,9 +276,7 @@ internal static class Flow
             return;
         }
 
-        // Unlike SendMany, viewType here is the display style (for example Shading), not the kind
-        // of view.
-        var body = new { image = dataUrl, name = view.Name, viewType = view.DisplayStyle.ToString() };
+        var body = new { image = dataUrl, name = view.Name, viewType = Batch.Kind(view) };
         var r = Api.Post("/api/plugin/rhino-link/push", body, Token());
         if (Api.Status(r) == 401 && Refresh()) r = Api.Post("/api/plugin/rhino-link/push", body, Token());
         if (r["id"] != null || r["imageUrl"] != null)
