@@ -108,11 +108,11 @@ public class Document
     }
 }
 
-public enum ExportRange { VisibleRegionOfCurrentView, SetOfViews }
-public enum FitDirectionType { Horizontal, Vertical }
-public enum ImageFileType { BMP, JPEGLossless, PNG, TIFF }
-public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
-public enum ZoomFitType { FitToPage, Zoom }
+public enum ExportRange { SetOfViews }
+public enum FitDirectionType { Horizontal }
+public enum ImageFileType { PNG }
+public enum ImageResolution { DPI_150 }
+public enum ZoomFitType { FitToPage }
 
 public class ImageExportOptions
 {
@@ -191,8 +191,8 @@ public class DirectShape : Element
     public void SetShape(IList<GeometryObject> shape) => Shape = shape;
 }
 
-public enum TessellatedShapeBuilderTarget { AnyGeometry, Solid, Mesh }
-public enum TessellatedShapeBuilderFallback { Abort, Mesh, Salvage }
+public enum TessellatedShapeBuilderTarget { Solid }
+public enum TessellatedShapeBuilderFallback { Salvage }
 
 public class TessellatedFace(IList<XYZ> outerLoopVertices, ElementId materialId)
 {

@@ -26,11 +26,17 @@ internal static class Harness
 
     public static string Output => _output.ToString();
 
-    public static Result Run(IExternalCommand command, Document? doc = null, TextReader? input = null)
+    // Dialogs from here on go to a new Output and take their buttons from input.
+    public static void Capture(TextReader? input = null)
     {
         _output = new StringWriter();
         Console.SetOut(TextWriter.Synchronized(_output));
         Console.SetIn(input ?? new StringReader(""));
+    }
+
+    public static Result Run(IExternalCommand command, Document? doc = null, TextReader? input = null)
+    {
+        Capture(input);
         string message = "";
         var data = new ExternalCommandData(new UIApplication(doc == null ? null : new UIDocument(doc)));
         return command.Execute(data, ref message, new ElementSet());
