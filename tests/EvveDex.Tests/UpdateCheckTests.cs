@@ -12,7 +12,7 @@ public class UpdateCheckTests
     // does, until the check has had its time; the prompt is answered No.
     private static string CheckWhileOffering(string version, int seconds)
     {
-        File.Delete(Seen);
+        if (File.Exists(Seen)) File.Delete(Seen);
         Harness.Service.Latest = new JsonObject { ["version"] = version, ["url"] = Api.Base + "/files/build", ["notes"] = "Faster import." };
         var app = new UIControlledApplication();
         Harness.Capture(new StringReader("no"));
