@@ -119,9 +119,11 @@ public class Service
             var refresh = (await Body(r))["refreshToken"]?.ToString() ?? "";
             lock (_lock) return _sessions.Remove(refresh) ? Results.Json(NewSession()) : Error(401, "invalid_grant");
         });
-        app.MapPost("/api/plugin/rhino-link/push", async (HttpRequest r) =>
+        // The add-in's own calls need the bearer token of a live session.
+        var signedIn = app.MapGroup("/api").AddEndpointFilter((c, next) =>
+            Authorized(c.HttpContext.Request) ? next(c) : ValueTask.FromResult<object?>(Error(401, "unauthorized")));
+        signedIn.MapPost("/plugin/rhino-link/push", async (HttpRequest r) =>
         {
-            if (!Authorized(r)) return Error(401, "unauthorized");
             if (!Studio) return Error(403, "plan_required");
             var body = await Body(r);
             var image = body["image"]?.ToString() ?? "";
@@ -138,27 +140,21 @@ public class Service
             Console.WriteLine($"push: name={body["name"]} viewType={body["viewType"]} image={png.Length} bytes of PNG");
             return Results.Json(new JsonObject { ["id"] = id, ["imageUrl"] = Base(r) + "/files/" + id });
         });
-        app.MapPost("/api/plugin/link/context", async (HttpRequest r) =>
+        signedIn.MapPost("/plugin/link/context", async (HttpRequest r) =>
         {
-            if (!Authorized(r)) return Error(401, "unauthorized");
             var body = await Body(r);
             lock (_lock) _canvas.Add(new JsonObject { ["context"] = body.DeepClone() });
             Console.WriteLine("context: " + body.ToJsonString());
             return Results.Json(new JsonObject { ["ok"] = true });
         });
-        app.MapPost("/api/panel/link-code", (HttpRequest r) =>
+        signedIn.MapPost("/panel/link-code", (HttpRequest r) =>
+            Results.Json(new JsonObject { ["url"] = Base(r) + "/panel?code=" + NewCode(16) }));
+        signedIn.MapGet("/plugin/link/inbox", (HttpRequest r) =>
         {
-            if (!Authorized(r)) return Error(401, "unauthorized");
-            return Results.Json(new JsonObject { ["url"] = Base(r) + "/panel?code=" + NewCode(16) });
-        });
-        app.MapGet("/api/plugin/link/inbox", (HttpRequest r) =>
-        {
-            if (!Authorized(r)) return Error(401, "unauthorized");
             lock (_lock) return Results.Json(new JsonObject { ["item"] = _inbox.FirstOrDefault(i => !_acked.Contains(i["id"]!.ToString()))?.DeepClone() });
         });
-        app.MapPost("/api/plugin/link/inbox/ack", async (HttpRequest r) =>
+        signedIn.MapPost("/plugin/link/inbox/ack", async (HttpRequest r) =>
         {
-            if (!Authorized(r)) return Error(401, "unauthorized");
             var id = (await Body(r))["id"]?.ToString() ?? "";
             lock (_lock)
             {

@@ -149,7 +149,7 @@ public class FilteredElementCollector(Document document) : IEnumerable<Element>
 
     public FilteredElementCollector WherePasses(ElementFilter filter) { _elements = _elements.Where(filter.Passes); return this; }
 
-    public IEnumerator<Element> GetEnumerator() => _elements.ToList().GetEnumerator();
+    public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
