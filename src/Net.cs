@@ -32,10 +32,11 @@ internal static class Net
                 req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 var res = await Http.SendAsync(req).ConfigureAwait(false);
                 var text = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
-                // An empty body, or JSON that isn't an object, becomes an empty object, so _status
-                // can always be attached.
-                var body = JsonNode.Parse(string.IsNullOrWhiteSpace(text) ? "{}" : text) as JsonObject
-                           ?? new JsonObject();
+                // An empty body, or JSON that isn't an object, becomes an empty object, and a body that
+                // isn't JSON (a gateway's HTML error page) a bad_response one, so _status can always be attached.
+                JsonObject body;
+                try { body = JsonNode.Parse(string.IsNullOrWhiteSpace(text) ? "{}" : text) as JsonObject ?? new JsonObject(); }
+                catch (System.Text.Json.JsonException) { body = new JsonObject { ["error"] = "bad_response" }; }
                 body["_status"] = (int)res.StatusCode;
                 return body;
             }

@@ -22,6 +22,9 @@ internal static class UpdateCheck
     public static void Start(UIControlledApplication app)
     {
         _app = app;
+        // Revit UI calls must run on its main thread, and so must subscribing: Idling fires there,
+        // and the handler removes itself once it has shown the notice.
+        app.Idling += OnIdle;          // show it in the UI thread, not the puller's
         Task.Run(async () =>
         {
             try
@@ -37,7 +40,8 @@ internal static class UpdateCheck
                 if (version == null || url == null || !Version.TryParse(version, out var latest)) return;
                 // Only major.minor.build are compared; an unset build (-1) counts as 0 so a
                 // revision number alone never triggers a prompt.
-                if (latest <= new Version(current.Major, current.Minor, Math.Max(0, current.Build))) return;   // already current
+                if (new Version(latest.Major, latest.Minor, Math.Max(0, latest.Build))
+                    <= new Version(current.Major, current.Minor, Math.Max(0, current.Build))) return;   // already current
 
                 // one prompt per offered build — not a nag on every Revit start
                 string seen = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -51,9 +55,6 @@ internal static class UpdateCheck
                 _url = url;
                 _notice = $"A new RaldaFen add-in ({version}) is available.\n\n" +
                     bin?["notes"]?.GetValue<string>();
-                // Revit UI calls must run on its main thread; Idling fires there, and the handler
-                // removes itself after one call.
-                app.Idling += OnIdle;          // show it in the UI thread, not the puller's
             }
             catch (Exception ex) { Log.Write("update check: " + ex.Message); }
         });
@@ -61,8 +62,8 @@ internal static class UpdateCheck
 
     private static void OnIdle(object? sender, IdlingEventArgs e)
     {
-        _app!.Idling -= OnIdle;
         if (_notice == null) return;
+        _app!.Idling -= OnIdle;
         var td = new TaskDialog("RaldaFen")
         {
             MainInstruction = _notice,

@@ -54,10 +54,24 @@ namespace Autodesk.Revit.UI
     {
         private readonly HashSet<string> _tabs = new();
 
-        public event EventHandler<IdlingEventArgs>? Idling;
+        private readonly int _thread = Environment.CurrentManagedThreadId;
+        private EventHandler<IdlingEventArgs>? _idling;
+
+        // As in Revit, events are subscribed only from its main thread, the one that made the application.
+        public event EventHandler<IdlingEventArgs>? Idling
+        {
+            add { MainThread(); _idling += value; }
+            remove { MainThread(); _idling -= value; }
+        }
+
+        private void MainThread()
+        {
+            if (Environment.CurrentManagedThreadId != _thread)
+                throw new InvalidOperationException("Events can only be subscribed from Revit's main thread.");
+        }
 
         // The host raises Idling when it has nothing else to do.
-        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+        public void RaiseIdling() => _idling?.Invoke(this, new IdlingEventArgs());
 
         public void CreateRibbonTab(string tabName)
         {
