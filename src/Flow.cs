@@ -28,8 +28,8 @@ internal static class Flow
     public static bool Connect()
     {
         var start = Api.Post("/api/auth/device/start", new { client = Api.ClientName });
-        var DeviceCode = Api.Str(start, "deviceCode");
-        if (DeviceCode == null)
+        var deviceCode = Api.Str(start, "deviceCode");
+        if (deviceCode == null)
         {
             Log.Write("device start failed: " + start.ToJsonString());
             TaskDialog.Show("RaldaFen", "Could not reach RaldaFen. Check your internet connection and try again.");
@@ -51,7 +51,7 @@ internal static class Flow
 
         for (int i = 0; i < 8; i++)
         {
-            var poll = Api.Post("/api/auth/device/poll", new { deviceCode = DeviceCode });
+            var poll = Api.Post("/api/auth/device/poll", new { deviceCode });
             if (Api.Str(poll, "status") == "approved")
             {
                 // The null-forgiving operators assume an approved reply always carries both
