@@ -18,7 +18,7 @@ internal static class Flow
         if (string.IsNullOrEmpty(refr)) return false;
         var r = Api.Post("/api/auth/refresh", new { refreshToken = refr });
         if (Api.Str(r, "accessToken") is not { } t) return false;
-        Store.Save(t, Api.Str(r, "refreshToken") ?? refr!);
+        Store.Save(t, Api.Str(r, "refreshToken") ?? refr);
         return true;
     }
 
