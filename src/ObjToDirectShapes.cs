@@ -17,7 +17,7 @@ internal static class ObjToDirectShapes
     /// </summary>
     private const double FeetPerMetre = 3.280839895013123;
 
-    // Name → category: first match wins, generic "Mass" otherwise. The glass/roof words
+    // Name → category: first match wins, Generic Model otherwise. The glass/roof words
     // come before the wall one so "GlassBlock" isn't taken for a bare wall.
     private static readonly (System.Text.RegularExpressions.Regex Name, BuiltInCategory Cat)[] Parts =
     {
