@@ -17,7 +17,6 @@ public class Service
     private readonly List<JsonObject> _inbox = new();
     private readonly HashSet<string> _acked = new();
     private readonly Dictionary<string, byte[]> _files = new();
-    private readonly List<JsonObject> _canvas = new();
 
     // Sending views is part of the Studio plan. The account starts unpaid; only a test's own call,
     // in its own process, puts it on Studio.
@@ -132,18 +131,13 @@ public class Service
             try { png = image.StartsWith(prefix) ? Convert.FromBase64String(image[prefix.Length..]) : throw new FormatException(); }
             catch (FormatException) { return Error(400, "bad_image"); }
             var id = NewCode(8);
-            lock (_lock)
-            {
-                _files[id] = png;
-                _canvas.Add(new JsonObject { ["id"] = id, ["name"] = body["name"]?.ToString(), ["viewType"] = body["viewType"]?.ToString() });
-            }
+            lock (_lock) _files[id] = png;
             Console.WriteLine($"push: name={body["name"]} viewType={body["viewType"]} image={png.Length} bytes of PNG");
             return Results.Json(new JsonObject { ["id"] = id, ["imageUrl"] = Base(r) + "/files/" + id });
         });
         signedIn.MapPost("/plugin/link/context", async (HttpRequest r) =>
         {
             var body = await Body(r);
-            lock (_lock) _canvas.Add(new JsonObject { ["context"] = body.DeepClone() });
             Console.WriteLine("context: " + body.ToJsonString());
             return Results.Json(new JsonObject { ["ok"] = true });
         });
